@@ -118,6 +118,26 @@ namespace Lanravik {
   /// </summary>
   public static string Base64url(byte[] data) { return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
   public static string Hash(string s) { using (var x = SHA256.Create()) return Base64url(x.ComputeHash(Encoding.UTF8.GetBytes(s))); }
+  /// <summary>
+  /// The current user's SID on Windows; Mono has none, so there the user name stands in for it.
+  /// </summary>
+  public static string User => Environment.OSVersion.Platform == PlatformID.Unix ? Environment.UserName : System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;
+  static System.Net.Sockets.Socket gate;
+  /// <summary>
+  /// Mono keeps named mutexes inside one process, so on Unix a listening abstract socket of that
+  /// name is held for the process's life as well; false when another process holds it.
+  /// </summary>
+  public static bool Alone(string name) {
+   if (Environment.OSVersion.Platform != PlatformID.Unix) return true;
+   gate = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+   try { gate.Bind(new UnixName(name)); gate.Listen(1); return true; } catch (System.Net.Sockets.SocketException) { return false; }
+  }
+  sealed class UnixName : System.Net.EndPoint {
+   readonly byte[] name;
+   public UnixName(string n) { name = Encoding.UTF8.GetBytes("\0" + n); }
+   public override System.Net.Sockets.AddressFamily AddressFamily => System.Net.Sockets.AddressFamily.Unix;
+   public override System.Net.SocketAddress Serialize() { var a = new System.Net.SocketAddress(AddressFamily, 2 + name.Length); for (var i = 0; i < name.Length; i++) a[2 + i] = name[i]; return a; }
+  }
   public static void Open(string path) {
    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
   }
