@@ -65,6 +65,12 @@ namespace Lanravik.Tests {
             return (Dictionary<string, object>)((Dictionary<string, object>)r["result"])["value"];
         }
 
+        /// <summary>Evaluates a script in the page and answers its value.</summary>
+        public object Eval(string expression) {
+            var r = page.Call("Runtime.evaluate", new { expression, awaitPromise = true, returnByValue = true }).GetAwaiter().GetResult();
+            return ((Dictionary<string, object>)r["result"]).TryGetValue("value", out var v) ? v : null;
+        }
+
         /// <summary>The result of a reply that must have succeeded.</summary>
         public object Ok(string op, object data = null) {
             var r = Op(op, data);
@@ -106,6 +112,7 @@ namespace Lanravik.Tests {
             readonly HttpListener listener = new HttpListener();
             public readonly string Url;
             public string Version = "0.0.1";
+            public bool Broken;
             public Feed() {
                 Url = "http://127.0.0.1:" + FreePort() + "/feed/";
                 listener.Prefixes.Add(Url);
@@ -113,7 +120,7 @@ namespace Lanravik.Tests {
                 Task.Run(async () => {
                     while (listener.IsListening) {
                         var c = await listener.GetContextAsync();
-                        var body = System.Text.Encoding.UTF8.GetBytes(DevTools.Json(new { version = Version, notes = "修复若干问题" }));
+                        var body = System.Text.Encoding.UTF8.GetBytes(Broken ? "<html>" : DevTools.Json(new { version = Version, notes = "修复若干问题" }));
                         c.Response.ContentType = "application/json";
                         c.Response.OutputStream.Write(body, 0, body.Length);
                         c.Response.Close();

@@ -5,12 +5,20 @@ using Xunit;
 
 namespace Lanravik.Tests {
     public class SelfTests {
-        [Fact]
-        public void SelfTestChecksPass() {
+        static int Run(string mode) {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lanravik.exe");
-            var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --self-test") { UseShellExecute = false });
+            var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + mode) { UseShellExecute = false });
             Assert.True(p.WaitForExit(60000));
-            Assert.Equal(0, p.ExitCode);
+            return p.ExitCode;
         }
+
+        [Fact]
+        public void SelfTestChecksPass() => Assert.Equal(0, Run("--self-test"));
+
+        [Fact]
+        public void UiSmokeSeesThePageReady() => Assert.Equal(0, Run("--ui-smoke"));
+
+        [Fact]
+        public void HostRefusesAnotherOrigin() => Assert.Equal(2, Run("chrome-extension://other/"));
     }
 }

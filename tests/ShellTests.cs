@@ -23,6 +23,20 @@ namespace Lanravik.Tests {
         }
 
         [Fact]
+        public void PageStaysOnItsIndex() {
+            app.Eval("location.href='https://example.org/'");
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal("https://lanravik.local/index.html", app.Eval("location.href"));
+            Assert.Equal(true, app.Eval("typeof send=='function'"));
+        }
+
+        [Fact]
+        public void UnreadableFeedAsksToRetry() {
+            app.Updates.Broken = true;
+            try { Assert.Equal("暂时无法检查更新，请稍后重试。", app.Ok("checkUpdates")); } finally { app.Updates.Broken = false; }
+        }
+
+        [Fact]
         public void UpdateCheckPromptsOnlyForNewerRelease() {
             app.Updates.Version = UpdateFeed.Current;
             Assert.Equal("当前已是最新版本。", app.Ok("checkUpdates"));
