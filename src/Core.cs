@@ -139,6 +139,8 @@ namespace Lanravik {
    public override System.Net.SocketAddress Serialize() { var a = new System.Net.SocketAddress(AddressFamily, 2 + name.Length); for (var i = 0; i < name.Length; i++) a[2 + i] = name[i]; return a; }
   }
   public static void Open(string path) {
+   // Mono 6.8's shell execute gives up before its xdg-open fallback, so under Mono xdg-open is called itself.
+   if (Type.GetType("Mono.Runtime") != null) { Process.Start(new ProcessStartInfo("xdg-open", "\"" + path.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"") { UseShellExecute = false }); return; }
    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
   }
   static Core() {

@@ -16,26 +16,6 @@ static class OfficialCli {
   public static object Launch(Dictionary<string, object> d) => throw Missing.Error;
   public static bool IsLocal(string url) => false;
 }
-static class Files {
-  public static string Root(string id) => throw Missing.Error;
-  public static string Within(string root, string relative) => throw Missing.Error;
-  public static string Read(string path) => throw Missing.Error;
-  public static object AddRoot(string path) => throw Missing.Error;
-  public static object NewProject(string name) => throw Missing.Error;
-  public static Task<object> Project(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error;
-  public static object Delivered(Dictionary<string, object> d) => throw Missing.Error;
-  public static object SaveArtifact(Dictionary<string, object> d) => throw Missing.Error;
-  public static object Store(string name, byte[] bytes) => throw Missing.Error;
-  public static void OpenOutputFolder(Dictionary<string, object> d) => throw Missing.Error;
-  public static Task<object> ReadAttachment(string path, CancellationToken ct) => throw Missing.Error;
-  public static Task<object> Attach(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error;
-  public static object Asset(Dictionary<string, object> d) => throw Missing.Error;
-  public static object Import(IWin32Window owner) => throw Missing.Error;
-  public static object Export(IWin32Window owner, Dictionary<string, object> d) => throw Missing.Error;
-  public static object StoreScreenshot(Dictionary<string, object> d) => throw Missing.Error;
-  public static Task<object> Ocr(string id, CancellationToken ct) => throw Missing.Error;
-}
-static class LocalLink { public static object Open(string url, string project) => throw Missing.Error; }
 static class Worktrees { public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error; }
 static class GitReview { public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error; }
 static class RemoteReview { public static Task<object> Fetch(string url, CancellationToken ct) => throw Missing.Error; }

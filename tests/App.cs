@@ -18,6 +18,7 @@ namespace Lanravik.Tests {
         public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Home = Path.Combine(Path.GetTempPath(), "lanravik-home-" + Guid.NewGuid().ToString("N"));
         public string Root => Path.Combine(Home, "data", "Lanravik", "Windows");
+        public string Opened => Path.Combine(Home, "opened.txt");
         public readonly Process Process;
         public readonly Feed Updates = new Feed();
         DevTools page;
@@ -29,6 +30,11 @@ namespace Lanravik.Tests {
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, "data");
             start.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = "--remote-debugging-port=" + port;
             start.EnvironmentVariables["LANRAVIK_UPDATE_FEED"] = Updates.Url;
+            // xdg-open hands what Core.Open opens to $BROWSER: here a script that notes it in Opened.
+            Directory.CreateDirectory(Home);
+            File.WriteAllText(Path.Combine(Home, "open.sh"), "#!/bin/sh\necho \"$1\" >> \"" + Opened + "\"\n");
+            Run("chmod", "+x \"" + Path.Combine(Home, "open.sh") + "\"");
+            start.EnvironmentVariables["BROWSER"] = Path.Combine(Home, "open.sh");
             Process = Process.Start(start);
             page = Connect(port).GetAwaiter().GetResult();
         }
@@ -85,10 +91,17 @@ namespace Lanravik.Tests {
         }
 
         /// <summary>Waits for a top-level window with this title and sends it keys, as a person answering a dialog.</summary>
-        public static void Answer(string title, string keys) {
+        public static void Answer(string title, string keys) => Window(title, id => Run("xdotool", "windowfocus --sync " + id + " key --window " + id + " " + keys));
+
+        /// <summary>Clicks the window with this title at each x, y pair in turn.</summary>
+        public static void Click(string title, params int[] xy) => Window(title, id => {
+            for (var i = 0; i < xy.Length; i += 2) { Run("xdotool", "mousemove --window " + id + " " + xy[i] + " " + xy[i + 1] + " click 1"); Thread.Sleep(500); }
+        });
+
+        static void Window(string title, Action<string> act) {
             for (var i = 0; i < 200; i++) {
                 var id = Run("xdotool", "search --name .").Split('\n').FirstOrDefault(x => x != "" && Run("xdotool", "getwindowname " + x).Trim() == title);
-                if (id != null) { Thread.Sleep(300); Run("xdotool", "windowfocus --sync " + id + " key --window " + id + " " + keys); return; }
+                if (id != null) { Thread.Sleep(300); act(id); return; }
                 Thread.Sleep(100);
             }
             throw new Exception("no window " + title);
