@@ -16,10 +16,6 @@ static class OfficialCli {
   public static object Launch(Dictionary<string, object> d) => throw Missing.Error;
   public static bool IsLocal(string url) => false;
 }
-static class Worktrees { public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error; }
-static class GitReview { public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error; }
-static class RemoteReview { public static Task<object> Fetch(string url, CancellationToken ct) => throw Missing.Error; }
-static class Terminals { public static object Run(Dictionary<string, object> d) => throw Missing.Error; public static void CloseAll() { } }
 static class StdioPlugin {
   public static object Choose(IWin32Window owner) => throw Missing.Error;
   public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error;

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -19,11 +20,14 @@ namespace Lanravik.Tests {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "lanravik-home-" + Guid.NewGuid().ToString("N"));
         public string Root => Path.Combine(Home, "data", "Lanravik", "Windows");
         public string Opened => Path.Combine(Home, "opened.txt");
-        public readonly Process Process;
+        public Process Process;
         public readonly Feed Updates = new Feed();
         DevTools page;
 
-        public App() {
+        public App() => Start();
+
+        /// <summary>Starts Lanravik and waits until its page is ready.</summary>
+        public void Start() {
             var port = FreePort();
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Lanravik.exe") + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = Home;
@@ -99,12 +103,29 @@ namespace Lanravik.Tests {
         });
 
         static void Window(string title, Action<string> act) {
-            for (var i = 0; i < 200; i++) {
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 30;) {
                 var id = Run("xdotool", "search --name .").Split('\n').FirstOrDefault(x => x != "" && Run("xdotool", "getwindowname " + x).Trim() == title);
                 if (id != null) { Thread.Sleep(300); act(id); return; }
                 Thread.Sleep(100);
             }
-            throw new Exception("no window " + title);
+            throw new Exception("no window " + title + ": " + string.Join(",", Run("xdotool", "search --name .").Split((char)10).Select(x => x == "" ? "" : Run("xdotool", "getwindowname " + x).Trim()).Distinct()));
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] e);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>Closes the window as its close button would (WM_DELETE_WINDOW) and waits for the program to end.</summary>
+        public void Close() {
+            Window("Lanravik", id => {
+                var display = XOpenDisplay(null);
+                var e = new long[24]; // an XClientMessageEvent: type, serial, send_event, display, window, message_type, format, data
+                e[0] = 33; e[4] = long.Parse(id); e[5] = (long)XInternAtom(display, "WM_PROTOCOLS", false); e[6] = 32; e[7] = (long)XInternAtom(display, "WM_DELETE_WINDOW", false);
+                XSendEvent(display, (IntPtr)e[4], false, IntPtr.Zero, e);
+                XCloseDisplay(display);
+            });
+            Assert.True(Process.WaitForExit(20000), "Lanravik did not close");
         }
 
         public static string Run(string file, string args, string dir = null) {
