@@ -39,7 +39,7 @@ namespace Lanravik {
         /// <summary>list the unstaged hunks, or stage or revert the hunk at data.index; answers the hunks left.</summary>
         public static async Task<object> Run(Dictionary<string, object> d, CancellationToken ct) {
             var root = Files.Root(d.S("id"));
-            var files = Parse(await Git(root, ct, null, "-c", "core.quotepath=false", "diff", "--no-color", "--no-ext-diff"));
+            var files = await Hunks(root, ct);
             var op = d.S("op", "list");
             if (op == "list") return files;
             if (op != "stage" && op != "revert") throw new Exception("未知审阅操作");
@@ -47,8 +47,10 @@ namespace Lanravik {
             var file = files.FirstOrDefault(f => f.hunks.Any(h => h.index == index)) ?? throw new Exception("找不到该修改块");
             var patch = file.header + file.hunks.First(h => h.index == index).text;
             await Git(root, ct, patch, op == "stage" ? new[] { "apply", "--cached", "-" } : new[] { "apply", "-R", "-" });
-            return Parse(await Git(root, ct, null, "-c", "core.quotepath=false", "diff", "--no-color", "--no-ext-diff"));
+            return await Hunks(root, ct);
         }
+
+        static async Task<List<DiffFile>> Hunks(string root, CancellationToken ct) => Parse(await Git(root, ct, null, "-c", "core.quotepath=false", "diff", "--no-color", "--no-ext-diff"));
 
         /// <summary>
         /// Reads a unified diff (git's, or a plain one) into files and hunks numbered across the whole
