@@ -34,6 +34,8 @@ namespace Lanravik.Tests {
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, "data");
             start.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = "--remote-debugging-port=" + port;
             start.EnvironmentVariables["LANRAVIK_UPDATE_FEED"] = Updates.Url;
+            // The stand-in CLIs (stubs/cli) come first on PATH.
+            start.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/cli")) + ":" + Environment.GetEnvironmentVariable("PATH");
             // xdg-open hands what Core.Open opens to $BROWSER: here a script that notes it in Opened.
             Directory.CreateDirectory(Home);
             File.WriteAllText(Path.Combine(Home, "open.sh"), "#!/bin/sh\necho \"$1\" >> \"" + Opened + "\"\n");
