@@ -6,7 +6,5 @@ static class StdioPlugin {
   public static object Choose(IWin32Window owner) => throw Missing.Error;
   public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error;
 }
-static class ScreenTool { public static Task<object> Read(string window, bool ocr, CancellationToken ct) => throw Missing.Error; }
-static class Desktop { public static object Run(Dictionary<string, object> d) => throw Missing.Error; }
 static class NativeChecks { public static Task Run() => Task.CompletedTask; }
 }

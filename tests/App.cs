@@ -34,6 +34,7 @@ namespace Lanravik.Tests {
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, "data");
             start.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = "--remote-debugging-port=" + port;
             start.EnvironmentVariables["LANRAVIK_UPDATE_FEED"] = Updates.Url;
+            start.EnvironmentVariables["LANRAVIK_SPEECH_WAV"] = Path.Combine(Home, "speech.wav");
             // The stand-in CLIs (stubs/cli) come first on PATH.
             start.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/cli")) + ":" + Environment.GetEnvironmentVariable("PATH");
             // xdg-open hands what Core.Open opens to $BROWSER: here a script that notes it in Opened.
