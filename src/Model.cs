@@ -89,7 +89,7 @@ namespace Lanravik {
                 using (ct.Register(res.Dispose)) {
                     if (!res.IsSuccessStatusCode) throw new Exception(responses ? await Core.ModelError(res, ct) : "服务返回 HTTP " + (int)res.StatusCode + "，请检查连接、授权及模型。");
                     try {
-                        using (var text = new StreamReader(await res.Content.ReadAsStreamAsync(), Encoding.UTF8)) await Read(text, responses, stream, reply);
+                        using (var text = new StreamReader(await res.Content.ReadAsStreamAsync(), Encoding.UTF8)) await Read(text, responses, stream, reply, ct);
                     } catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
                 }
             }
@@ -106,10 +106,11 @@ namespace Lanravik {
         }
 
         /// <summary>Reads a streamed ("data: …" lines) or whole reply of either protocol into the reply's pieces.</summary>
-        internal static async Task Read(TextReader text, bool responses, bool stream, Reply reply) {
+        internal static async Task Read(TextReader text, bool responses, bool stream, Reply reply, CancellationToken ct = default) {
             if (!stream) { Event(Core.Obj(await text.ReadToEndAsync()), responses, reply); return; }
             string line;
             while ((line = await text.ReadLineAsync()) != null) {
+                ct.ThrowIfCancellationRequested();
                 if (!line.StartsWith("data:")) continue;
                 var data = line.Substring(5).Trim();
                 if (data == "[DONE]") break;

@@ -2,9 +2,5 @@
 using System; using System.Collections.Generic; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms;
 namespace Lanravik {
 static class Missing { public static Exception Error => new NotSupportedException("尚未实现"); }
-static class StdioPlugin {
-  public static object Choose(IWin32Window owner) => throw Missing.Error;
-  public static Task<object> Run(Dictionary<string, object> d, CancellationToken ct) => throw Missing.Error;
-}
 static class NativeChecks { public static Task Run() => Task.CompletedTask; }
 }

@@ -60,7 +60,7 @@ namespace Lanravik.Tests {
                 Assert.Equal("{\"q\":\"你好，世界\"}", List(((Dictionary<string, object>)r["result"])["toolCalls"])[0]["arguments"]);
             }
             var running = app.OpAsync("chat", new { messages = Say(new string('长', 3000)) });
-            while (!(bool)app.Eval("Object.values(runs).some(b=>b.querySelector('.delta').textContent.length>0)")) Thread.Sleep(50);
+            while (!(bool)app.Eval("runs[last].querySelector('.delta').textContent.length>0")) Thread.Sleep(50);
             app.Eval("send('cancel',{id:last})");
             Assert.Equal("已停止", running.Result["error"]);
         }

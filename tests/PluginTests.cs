@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Lanravik.Tests {
+    [Collection("app")]
+    public class PluginTests {
+        readonly App app;
+        public PluginTests(App app) { this.app = app; }
+
+        // The MCP test server from npm, which .ci/run installs under tests/node_modules.
+        static readonly string Server = Path.GetFullPath(Path.Combine(App.Dir, "../../../node_modules/.bin/mcp-server-everything"));
+
+        static string[] Tools(object list) => Model.ToArray(((Dictionary<string, object>)list)["tools"]).Cast<Dictionary<string, object>>().Select(t => (string)t["name"]).ToArray();
+        static string Text(object result) => (string)Model.ToArray(((Dictionary<string, object>)result)["content"]).Cast<Dictionary<string, object>>().First()["text"];
+
+        [Fact]
+        public void StdioServerIsChosenListedAndCalled() {
+            var chosen = app.OpAsync("stdioChoose");
+            App.Answer("选择本机工具服务器程序", "ctrl+a");
+            App.Run("xdotool", "type --delay 20 -- " + Server);
+            App.Run("xdotool", "key Return");
+            Assert.True(chosen.Wait(30000), "the file dialog did not answer");
+            var id = (string)chosen.Result["result"];
+            Assert.Equal("stdio:" + Server, id);
+            Assert.Contains("echo", Tools(app.Ok("plugin", new { id, op = "list" })));
+            Assert.Equal("Echo: 你好", Text(app.Ok("plugin", new { id, op = "call", name = "echo", args = new { message = "你好" } })));
+        }
+
+        [Fact]
+        public void HttpServerIsListedAndCalled() {
+            var port = App.FreePort();
+            var start = new ProcessStartInfo(Server, "streamableHttp") { UseShellExecute = false };
+            start.EnvironmentVariables["PORT"] = port.ToString();
+            using (var server = Process.Start(start)) {
+                try {
+                    for (var up = false; !up; Thread.Sleep(100)) try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) up = true; } catch (System.Net.Sockets.SocketException) { }
+                    var id = "http://127.0.0.1:" + port + "/mcp";
+                    Assert.Contains("echo", Tools(app.Ok("plugin", new { id, op = "connect" })));
+                    Assert.Equal("Echo: 你好", Text(app.Ok("plugin", new { id, op = "call", name = "echo", args = new { message = "你好" } })));
+                    Assert.Equal("无效插件", app.Error("plugin", new { id = "" }));
+                } finally { server.Kill(); }
+            }
+        }
+    }
+}
