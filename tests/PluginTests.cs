@@ -46,5 +46,18 @@ namespace Lanravik.Tests {
                 } finally { server.Kill(); }
             }
         }
+            [Fact]
+        public void ToolSchemasAreTrimmed() {
+            var js = new System.Web.Script.Serialization.JavaScriptSerializer();
+            object Schema(string json) => ((Dictionary<string, object>)Model.ToArray(Plugins.NormalizeTools(Core.Obj("{\"tools\":[{\"name\":\"t\",\"inputSchema\":" + json + "}]}"))["tools"])[0])["inputSchema"];
+            Assert.Equal("{\"properties\":{\"a\":{\"type\":\"string\"},\"me\":{\"type\":\"object\"}},\"type\":\"object\"}",
+                js.Serialize(Schema("{\"type\":\"object\",\"$defs\":{\"S\":{\"type\":\"string\"},\"N\":{\"properties\":{\"a\":{\"$ref\":\"#/$defs/S\"},\"me\":{\"$ref\":\"#/$defs/N\"}}}},\"$ref\":\"#/$defs/N\"}")));
+            var deep = string.Concat(Enumerable.Repeat("{\"items\":", 12)) + "{\"type\":\"string\"}" + new string('}', 12);
+            Assert.DoesNotContain("string", js.Serialize(Schema(deep)));
+            var wide = "{\"properties\":{" + string.Join(",", Enumerable.Range(0, 5000).Select(i => "\"p" + i + "\":{\"type\":\"string\"}")) + "}}";
+            var props = (Dictionary<string, object>)((Dictionary<string, object>)Schema(wide))["properties"];
+            Assert.Equal("object", ((Dictionary<string, object>)props["p4999"])["type"]);
+            Assert.Equal("string", ((Dictionary<string, object>)props["p0"])["type"]);
+        }
     }
 }
