@@ -42,6 +42,11 @@ namespace Lanravik.Tests {
             File.WriteAllText(Path.Combine(Home, "open.sh"), "#!/bin/sh\necho \"$1\" >> \"" + Opened + "\"\n");
             Run("chmod", "+x \"" + Path.Combine(Home, "open.sh") + "\"");
             start.EnvironmentVariables["BROWSER"] = Path.Combine(Home, "open.sh");
+            // Under the X display xdg-open gives web addresses to the default http handler: open.sh too.
+            Directory.CreateDirectory(Path.Combine(Home, "data", "applications"));
+            Directory.CreateDirectory(Path.Combine(Home, ".config"));
+            File.WriteAllText(Path.Combine(Home, "data", "applications", "open.desktop"), "[Desktop Entry]\nType=Application\nName=Open\nExec=" + Path.Combine(Home, "open.sh") + " %u\n");
+            File.WriteAllText(Path.Combine(Home, ".config", "mimeapps.list"), "[Default Applications]\nx-scheme-handler/http=open.desktop\n");
             Process = Process.Start(start);
             page = Connect(port).GetAwaiter().GetResult();
         }

@@ -38,7 +38,7 @@ namespace Lanravik.Tests {
             start.EnvironmentVariables["PORT"] = port.ToString();
             using (var server = Process.Start(start)) {
                 try {
-                    for (var up = false; !up; Thread.Sleep(100)) try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) up = true; } catch (System.Net.Sockets.SocketException) { }
+                    Listening(port);
                     var id = "http://127.0.0.1:" + port + "/mcp";
                     Assert.Contains("echo", Tools(app.Ok("plugin", new { id, op = "connect" })));
                     Assert.Equal("Echo: 你好", Text(app.Ok("plugin", new { id, op = "call", name = "echo", args = new { message = "你好" } })));
@@ -46,7 +46,44 @@ namespace Lanravik.Tests {
                 } finally { server.Kill(); }
             }
         }
-            [Fact]
+        static void Listening(int port) { for (var up = false; !up; Thread.Sleep(100)) try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) up = true; } catch (System.Net.Sockets.SocketException) { } }
+
+        // Sign-in through the broker stand-in (stubs/broker.py), which publisher.json names for this run.
+        // The plugins' own servers are remote, so after sign-in their lists fail here without network.
+        [Fact]
+        public void BrokerPluginConnectsReusesAndDisconnects() {
+            var port = App.FreePort();
+            var publisher = Path.Combine(App.Dir, "publisher.json");
+            File.WriteAllText(publisher, "{\"broker\":\"http://127.0.0.1:" + port + "\"}");
+            using (var broker = Process.Start(new ProcessStartInfo("python3", Path.GetFullPath(Path.Combine(App.Dir, "../../../../stubs/broker.py")) + " " + port) { UseShellExecute = false })) {
+                try {
+                    Listening(port);
+                    int Opened() => File.Exists(app.Opened) ? File.ReadAllLines(app.Opened).Length : 0;
+                    void Connect(string id) {
+                        var before = Opened();
+                        var reply = app.OpAsync("plugin", new { id, op = "connect" });
+                        while (Opened() == before) { Assert.False(reply.IsCompleted, id + " answered before sign-in: " + (reply.IsCompleted ? Core.S(reply.Result, "error") : "")); Thread.Sleep(100); }
+                        var page = File.ReadAllLines(app.Opened).Last();
+                        Assert.StartsWith("http://127.0.0.1:" + port + "/authorize?", page);
+                        // The browser follows the broker's redirect back to Lanravik's loopback listener.
+                        using (var browser = new System.Net.Http.HttpClient()) Assert.Equal("请返回 Lanravik 查看连接结果。", browser.GetStringAsync(page).Result);
+                        Assert.True(reply.Wait(30000));
+                        Assert.True(File.Exists(Path.Combine(app.Root, "grant-" + Core.Hash(id))));
+                    }
+                    Connect("github");
+                    var opened = Opened();
+                    Assert.NotEqual("请先在插件页连接 github", app.Error("plugin", new { id = "github", op = "list" }));
+                    Assert.Equal(opened, Opened());
+                    Assert.Equal(true, app.Ok("plugin", new { id = "github", op = "disconnect" }));
+                    Assert.Equal("请先在插件页连接 github", app.Error("plugin", new { id = "github", op = "list" }));
+                    // Drive signs in the same way without a client id; its file id is checked before any request.
+                    Connect("drive");
+                    Assert.Equal("无效文件 ID", app.Error("plugin", new { id = "drive", op = "import", file = "../x" }));
+                } finally { broker.Kill(); File.Delete(publisher); }
+            }
+        }
+
+        [Fact]
         public void ToolSchemasAreTrimmed() {
             var js = new System.Web.Script.Serialization.JavaScriptSerializer();
             object Schema(string json) => ((Dictionary<string, object>)Model.ToArray(Plugins.NormalizeTools(Core.Obj("{\"tools\":[{\"name\":\"t\",\"inputSchema\":" + json + "}]}"))["tools"])[0])["inputSchema"];
