@@ -46,7 +46,7 @@ namespace Lanravik.Tests {
                 } finally { server.Kill(); }
             }
         }
-        static void Listening(int port) { for (var up = false; !up; Thread.Sleep(100)) try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) up = true; } catch (System.Net.Sockets.SocketException) { } }
+        internal static void Listening(int port) { for (var up = false; !up; Thread.Sleep(100)) try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) up = true; } catch (System.Net.Sockets.SocketException) { } }
 
         // Sign-in through the broker stand-in (stubs/broker.py), which publisher.json names for this run.
         // The plugins' own servers are remote, so after sign-in their lists fail here without network.
