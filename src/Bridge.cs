@@ -19,7 +19,10 @@ using System.Threading.Tasks;
 
 namespace Lanravik {
  internal static class Bridge {
-  internal const string Origin = "chrome-extension://fcciefanlfeihflldbjbmcppliaionfd/";
+  /// <summary>
+  /// The bundled ChromeExtension's origin: its id is derived from the key in its manifest.
+  /// </summary>
+  internal const string Origin = "chrome-extension://dohanfcnegpdjbophgkmgbnanopodlki/";
   /// <summary>
   /// Guards pending, which the reader thread and the pipe loop both touch.
   /// </summary>
@@ -33,10 +36,10 @@ namespace Lanravik {
   /// </summary>
   private static TaskCompletionSource<byte[]> pending;
   /// <summary>
-  /// Ends with the current user's SID, so each Windows account gets its own pipe.
+  /// Ends with the current user's SID (the user name under Mono), so each account gets its own pipe.
   /// </summary>
   private static string Pipe {
-   get { return "Lanravik.Chrome." + WindowsIdentity.GetCurrent().User.Value; }
+   get { return "Lanravik.Chrome." + Core.User; }
   }
   public static void Register() {
    string manifest = Path.Combine(Core.Root, "com.lanravik.chrome.json");
@@ -79,11 +82,14 @@ namespace Lanravik {
    s.Flush();
   }
   public static int Host() {
-   var security = new PipeSecurity();
+   // Mono takes no PipeSecurity: there the pipe is a socket under /tmp that only its owner may write to.
+   var security = Environment.OSVersion.Platform == PlatformID.Unix ? null : new PipeSecurity();
    // Drops inherited rules, denies network logons and allows only the current user.
-   security.SetAccessRuleProtection(true, false);
-   security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
-   security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+   if (security != null) {
+    security.SetAccessRuleProtection(true, false);
+    security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
+    security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+   }
    using (var input = Console.OpenStandardInput())
    using (var output = Console.OpenStandardOutput())
    using (var server = new NamedPipeServerStream(Pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 16384, security)) {

@@ -48,7 +48,7 @@ namespace Lanravik.Tests {
             app.Ok("project", new { id, op = "write", path = "说明.md", text = "x" });
             var file = Path.Combine(app.Root, "projects", "链接项目", "说明.md");
             Assert.Equal(true, app.Ok("link", new { url = new Uri(file).AbsoluteUri, project = id }));
-            for (var i = 0; i < 50 && !File.Exists(app.Opened); i++) System.Threading.Thread.Sleep(100);
+            for (var i = 0; i < 50 && !(File.Exists(app.Opened) && File.ReadAllText(app.Opened).Contains(file)); i++) System.Threading.Thread.Sleep(100);
             Assert.Contains(file, File.ReadAllText(app.Opened));
             Assert.Equal("路径超出项目目录", app.Error("link", new { url = "file:///etc/passwd", project = id }));
         }
