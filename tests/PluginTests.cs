@@ -83,6 +83,31 @@ namespace Lanravik.Tests {
             }
         }
 
+        // A server that answers initialize as plain JSON, tools/list as an event stream led by another
+        // request's message, and tools/call with an error member.
+        [Fact]
+        public void RepliesArePlainJsonOrEventStreams() {
+            var url = "http://127.0.0.1:" + App.FreePort() + "/";
+            using (var server = new System.Net.HttpListener()) {
+                server.Prefixes.Add(url);
+                server.Start();
+                System.Threading.Tasks.Task.Run(() => {
+                    while (true) {
+                        var c = server.GetContext();
+                        var m = Core.Obj(new StreamReader(c.Request.InputStream).ReadToEnd());
+                        var id = Core.S(m, "id", "0");
+                        var text = (string)m["method"] == "tools/list" ? "data: {\"id\":99}\n\ndata: {\"id\":" + id + ",\"result\":{\"tools\":[{\"name\":\"plain\"}]}}\n\n"
+                            : "{\"id\":" + id + ((string)m["method"] == "tools/call" ? ",\"error\":{\"message\":\"坏了\"}}" : ",\"result\":{}}");
+                        var body = System.Text.Encoding.UTF8.GetBytes(text);
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                });
+                Assert.Equal(new[] { "plain" }, Tools(app.Ok("plugin", new { id = url, op = "list" })));
+                Assert.Equal("插件请求失败：坏了", app.Error("plugin", new { id = url, op = "call", name = "plain" }));
+            }
+        }
+
         [Fact]
         public void ToolSchemasAreTrimmed() {
             var js = new System.Web.Script.Serialization.JavaScriptSerializer();
