@@ -15,7 +15,8 @@ function page(a) {
     return true;
   }
   const e = els[Number(a.control)];
-  if (!e) throw Error('控件不存在');
+  // An error thrown here would not reach the worker, so it comes back as {error}.
+  if (!e) return { error: '控件不存在' };
   if (a.op === 'click') e.click();
   else if (a.op === 'fill' && e.matches('input,textarea')) { e.value = a.text; e.dispatchEvent(new Event('input', { bubbles: true })); }
   else if (a.op === 'select' && e.matches('select')) { e.value = a.value; e.dispatchEvent(new Event('change', { bubbles: true })); }
@@ -39,6 +40,7 @@ async function run(m) {
   }
   if (!tab) throw Error('没有活动标签页');
   const [r] = await chrome.scripting.executeScript({ target: { tabId: tab.id }, func: page, args: [m] });
+  if (r.result && r.result.error) throw Error(r.result.error);
   return r.result;
 }
 
