@@ -76,9 +76,10 @@ namespace Lanravik {
             var model = Core.S(d, "model", Core.S(c, "model"));
             if (model == "") throw new Exception("请选择模型");
             var protocol = Protocol(c); var responses = protocol == "responses"; var stream = Core.S(c, "stream") != "false";
-            var tools = ToArray(d.ContainsKey("tools") ? d["tools"] : null).OfType<Dictionary<string, object>>().Select(t => responses
-                ? Core.Dict("type", "function", "name", Core.S(t, "name"), "description", Core.S(t, "description"), "parameters", t.ContainsKey("parameters") ? t["parameters"] : Core.Dict("type", "object"))
-                : Core.Dict("type", "function", "function", Core.Dict("name", Core.S(t, "name"), "description", Core.S(t, "description"), "parameters", t.ContainsKey("parameters") ? t["parameters"] : Core.Dict("type", "object")))).ToArray();
+            // Responses takes the function's fields beside its type; chat completions nests them under "function".
+            var tools = ToArray(d.ContainsKey("tools") ? d["tools"] : null).OfType<Dictionary<string, object>>()
+                .Select(t => Core.Dict("name", Core.S(t, "name"), "description", Core.S(t, "description"), "parameters", t.ContainsKey("parameters") ? t["parameters"] : Core.Dict("type", "object")))
+                .Select(f => { if (!responses) return Core.Dict("type", "function", "function", f); f["type"] = "function"; return f; }).ToArray();
             var body = Core.Dict("model", model, "stream", stream, responses ? "input" : "messages", messages.Select(m => Message(m, responses)).ToArray());
             if (tools.Length > 0) body["tools"] = tools;
             var url = Core.S(c, "base") + (responses ? "/responses" : "/chat/completions");
@@ -188,7 +189,7 @@ namespace Lanravik {
             return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Where(x => x != "").SelectMany(dir => exts.Select(ext => Path.Combine(dir, name + ext))).FirstOrDefault(File.Exists);
         }
 
-        static Process Start(string path, string args, string folder) {
+        internal static Process Start(string path, string args, string folder) {
             var cmd = path.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
             return Process.Start(new ProcessStartInfo(cmd ? Environment.GetEnvironmentVariable("ComSpec") : path, cmd ? "/c \"\"" + path + "\" " + args + "\"" : args) {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,

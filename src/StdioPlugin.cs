@@ -24,12 +24,7 @@ namespace Lanravik {
         public static async Task<object> Run(Dictionary<string, object> d, CancellationToken ct) {
             var path = Core.S(d, "id").Substring("stdio:".Length);
             if (!File.Exists(path)) throw new Exception("找不到工具服务器：" + path);
-            var script = path.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
-            var start = new ProcessStartInfo(script ? Environment.GetEnvironmentVariable("ComSpec") : path, script ? "/c \"\"" + path + "\"\"" : "") {
-                UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Path.GetDirectoryName(path)
-            };
-            using (var p = Process.Start(start))
+            using (var p = OfficialCli.Start(path, "", Path.GetDirectoryName(path)))
             using (ct.Register(() => { try { p.Kill(); } catch (InvalidOperationException) { } })) {
                 var input = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
                 p.ErrorDataReceived += (s, e) => { }; p.BeginErrorReadLine();
