@@ -50,6 +50,21 @@ namespace Lanravik {
     type = "stdio",
     allowed_origins = new[] { Origin }
    }));
+   // Under Mono no browser reads the registry: Chromium and Chrome on Linux read the manifest from
+   // NativeMessagingHosts under their config folders, and start a launcher beside it that runs mono.
+   if (Environment.OSVersion.Platform == PlatformID.Unix) {
+    foreach (var browser in new[] { "chromium", "google-chrome" }) {
+     var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), browser, "NativeMessagingHosts");
+     var launcher = Path.Combine(folder, "com.lanravik.chrome.sh");
+     var host = Core.Obj(File.ReadAllText(manifest));
+     host["path"] = launcher;
+     Directory.CreateDirectory(folder);
+     File.WriteAllText(launcher, "#!/bin/sh\nexec mono \"" + Path.Combine(Core.App, "Lanravik.exe") + "\" \"$@\"\n");
+     System.Diagnostics.Process.Start("chmod", "+x \"" + launcher + "\"").WaitForExit();
+     File.WriteAllText(Path.Combine(folder, "com.lanravik.chrome.json"), Core.Json(host));
+    }
+    return;
+   }
    // The key's default value must hold the full path of the manifest that Save wrote under Root.
    using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Google\Chrome\NativeMessagingHosts\com.lanravik.chrome"))
     key.SetValue("", manifest);

@@ -131,7 +131,7 @@ namespace Lanravik {
         /// <summary>The system's OCR, shared by screenshots, scanned PDFs and ScreenTool.</summary>
         internal static Task<string> Recognize(string path, CancellationToken ct) => Windows.Media.Ocr.OcrEngine.RecognizeFile(path, ct);
 
-        public static async Task<object> ReadAttachment(string path, CancellationToken ct) => new { name = Path.GetFileName(path), path, text = await Text(path, ct) };
+        public static async Task<object> ReadAttachment(string path, CancellationToken ct) => new { name = Path.GetFileName(path), path, text = await Text(path, ct).ConfigureAwait(false) };
 
         static Task<string> Text(string path, CancellationToken ct) {
             if (!File.Exists(path)) throw new FileNotFoundException("找不到文件");

@@ -57,7 +57,7 @@ static readonly Dictionary<string,string> endpoints = new Dictionary<string,stri
 /// Core.Endpoint for anything else. Drive is excluded because Run answers drive requests from the
 /// Drive API before an endpoint is needed.
 /// </summary>
-static string Endpoint(string id) { if (endpoints.ContainsKey(id)) { return endpoints[id]; } if (id == "contacts") { return "https://people.googleapis.com/mcp/v1"; } if (scopes.ContainsKey(id) && id != "drive") { return "https://" + id + "mcp.googleapis.com/mcp/v1self"; } return Core.Endpoint(id).AbsoluteUri; }
+static string Endpoint(string id) { if (endpoints.ContainsKey(id)) { return endpoints[id]; } if (id == "contacts") { return "https://people.googleapis.com/mcp/v1"; } if (scopes.ContainsKey(id) && id != "drive") { return "https://" + id + "mcp.googleapis.com/mcp/v1"; } return Core.Endpoint(id).AbsoluteUri; }
 /// <summary>
 /// The stored grant is keyed by a hash of the plugin id, so each plugin keeps one grant, and
 /// disconnect clears it under the same key.

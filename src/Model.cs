@@ -214,12 +214,15 @@ namespace Lanravik {
             return found;
         }
 
-        /// <summary>Opens the chosen CLI in its own console, in the project's folder when one is named.</summary>
+        /// <summary>
+        /// Opens the chosen CLI in its own console (a terminal window on Unix) in the project's folder
+        /// when one is named; as with cmd /k, a shell stays open there after the CLI ends.
+        /// </summary>
         public static object Launch(Dictionary<string, object> d) {
             var name = Core.S(d, "id"); var path = Prompt.ContainsKey(name) ? Find(name) : null;
             if (path == null) throw new Exception("未找到 " + name);
             var folder = Core.S(d, "project") == "" ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) : Files.Root(Core.S(d, "project"));
-            var start = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo(path, Core.S(d, "args")) : new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec"), "/k \"\"" + path + "\" " + Core.S(d, "args") + "\"");
+            var start = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("x-terminal-emulator", "-e sh -c " + Quote("\"$0\" " + Core.S(d, "args") + "; exec \"${SHELL:-sh}\"") + " " + Quote(path)) : new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec"), "/k \"\"" + path + "\" " + Core.S(d, "args") + "\"");
             start.UseShellExecute = false; start.WorkingDirectory = folder;
             using (var p = Process.Start(start)) return Core.Dict("id", name, "pid", p.Id, "folder", folder);
         }

@@ -22,6 +22,7 @@ namespace Lanravik {
         }
 
         public static async Task<object> Run(Dictionary<string, object> d, CancellationToken ct) {
+            if (Core.S(d, "op") == "disconnect") return true;
             var path = Core.S(d, "id").Substring("stdio:".Length);
             if (!File.Exists(path)) throw new Exception("找不到工具服务器：" + path);
             using (var p = OfficialCli.Start(path, "", Path.GetDirectoryName(path)))

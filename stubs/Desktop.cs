@@ -27,10 +27,10 @@ namespace Lanravik.Native {
             }
         }
 
-        /// <summary>The visible top-level windows that have a title.</summary>
+        /// <summary>The visible top-level windows (the root window's children) that have a title.</summary>
         public static List<TopWindow> Windows() {
             var found = new List<TopWindow>();
-            foreach (var id in Run("search", "--onlyvisible", "--name", ".").Split('\n').Where(x => x != "")) {
+            foreach (var id in Run("search", "--maxdepth", "1", "--onlyvisible", "--name", ".").Split('\n').Where(x => x != "")) {
                 try {
                     var geometry = Run("getwindowgeometry", "--shell", id).Split('\n').Where(x => x.Contains("=")).ToDictionary(x => x.Split('=')[0], x => int.Parse(x.Split('=')[1]));
                     found.Add(new TopWindow { Handle = long.Parse(id), Title = Run("getwindowname", id).TrimEnd('\n'), Bounds = new Rectangle(geometry["X"], geometry["Y"], geometry["WIDTH"], geometry["HEIGHT"]) });

@@ -315,6 +315,12 @@ namespace Microsoft.Web.WebView2.Core {
         internal void Click(int x, int y) {
             foreach (var type in new[] { "mousePressed", "mouseReleased" }) _ = tools.Call("Input.dispatchMouseEvent", new { type, x, y, button = "left", clickCount = 1 });
         }
+        /// <summary>A key going down or up, as the control's key events give it; typed text follows as Char.</summary>
+        internal void Key(string type, System.Windows.Forms.Keys code) {
+            var key = code == System.Windows.Forms.Keys.Back ? "Backspace" : code == System.Windows.Forms.Keys.Return ? "Enter" : code >= System.Windows.Forms.Keys.Left && code <= System.Windows.Forms.Keys.Down ? "Arrow" + code : code.ToString();
+            _ = tools.Call("Input.dispatchKeyEvent", new { type, windowsVirtualKeyCode = (int)code, key });
+        }
+        internal void Char(char c) { _ = tools.Call("Input.dispatchKeyEvent", new { type = "char", text = c.ToString() }); }
     }
 }
 
@@ -330,7 +336,9 @@ namespace Microsoft.Web.WebView2.WinForms {
         public void GoForward() => CoreWebView2?.Go(1);
         public void Reload() => CoreWebView2?.Reload();
 
-        public WebView2() { DoubleBuffered = true; }
+        // Not double-buffered: under Mono a double-buffered control's painting never reaches the
+        // screen. The background is painted only until the first frame, so frames do not flicker.
+        protected override void OnPaintBackground(System.Windows.Forms.PaintEventArgs e) { if (frame == null) base.OnPaintBackground(e); }
 
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null) {
             if (CoreWebView2 != null) return;
@@ -344,7 +352,12 @@ namespace Microsoft.Web.WebView2.WinForms {
         public Task<string> ExecuteScriptAsync(string script) => CoreWebView2.ExecuteScriptAsync(script);
 
         protected override void OnResize(EventArgs e) { base.OnResize(e); CoreWebView2?.Resize(ClientSize.Width, ClientSize.Height); }
-        protected override void OnMouseClick(System.Windows.Forms.MouseEventArgs e) { base.OnMouseClick(e); CoreWebView2?.Click(e.X, e.Y); }
+        protected override void OnMouseClick(System.Windows.Forms.MouseEventArgs e) { base.OnMouseClick(e); Focus(); CoreWebView2?.Click(e.X, e.Y); }
+        // Every key goes to the page, Tab and the arrows included; control characters other than Enter are not typed.
+        protected override bool IsInputKey(System.Windows.Forms.Keys keyData) => true;
+        protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs e) { base.OnKeyDown(e); CoreWebView2?.Key("rawKeyDown", e.KeyCode); }
+        protected override void OnKeyUp(System.Windows.Forms.KeyEventArgs e) { base.OnKeyUp(e); CoreWebView2?.Key("keyUp", e.KeyCode); }
+        protected override void OnKeyPress(System.Windows.Forms.KeyPressEventArgs e) { base.OnKeyPress(e); if (e.KeyChar >= ' ' || e.KeyChar == '\r') CoreWebView2?.Char(e.KeyChar); }
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
             base.OnPaint(e);
             if (frame != null) e.Graphics.DrawImage(frame, 0, 0, frame.Width, frame.Height);

@@ -40,21 +40,15 @@ namespace Lanravik.Tests {
             }
         }
 
-        // Chromium with the bundled extension starts Lanravik.exe as its native host, through the
-        // manifest chromeSetup registers, placed in Chromium's profile with a mono launcher.
+        // Chromium's default profile with the bundled extension starts Lanravik.exe as its native
+        // host, through the manifest and launcher chromeSetup writes there.
         [Fact]
         public void ChromeExtensionReachesTheHost() {
             Assert.Equal("未知浏览器动作", app.Error("chrome", new { op = "nope" }));
             Assert.StartsWith("Chrome 扩展未连接", app.Error("chrome", new { op = "tabs" }));
             var extension = (string)app.Ok("chromeSetup");
-            var manifest = Core.Obj(File.ReadAllText(Path.Combine(app.Root, "com.lanravik.chrome.json")));
-            var profile = Path.Combine(app.Home, "chromium");
-            Directory.CreateDirectory(Path.Combine(profile, "NativeMessagingHosts"));
-            var launcher = Path.Combine(app.Home, "host.sh");
-            File.WriteAllText(launcher, "#!/bin/sh\nexec mono \"" + manifest["path"] + "\" \"$@\"\n");
-            App.Run("chmod", "+x " + launcher);
-            manifest["path"] = launcher;
-            File.WriteAllText(Path.Combine(profile, "NativeMessagingHosts", "com.lanravik.chrome.json"), Core.Json(manifest));
+            var profile = Path.Combine(app.Home, ".config", "chromium");
+            var launcher = Core.S(Core.Obj(File.ReadAllText(Path.Combine(profile, "NativeMessagingHosts", "com.lanravik.chrome.json"))), "path");
             using (var server = Site("<p>扩展读到的页面</p>", out var url))
             using (var chromium = Process.Start(new ProcessStartInfo("chromium", "--headless --no-sandbox --user-data-dir=" + profile + " --load-extension=" + extension + " " + url) { UseShellExecute = false })) {
                 try {
