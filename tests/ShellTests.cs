@@ -30,6 +30,19 @@ namespace Lanravik.Tests {
             Assert.Equal(true, app.Eval("typeof send=='function'"));
         }
 
+        // As a person at the window: its mirror of the page reads back, and keys typed in the data box reach it.
+        [Fact]
+        public void WindowShowsThePageAndTakesKeys() {
+            app.Ok("browserLayout", new { visible = "false" });
+            Assert.Contains("Lanravik", (string)((Dictionary<string, object>)app.Ok("desktop", new { op = "ocr", window = "Lanravik" }))["text"]);
+            app.Eval("data.value='{}'");
+            App.Click("Lanravik", 1000, 180);
+            App.Run("xdotool", "key End BackSpace BackSpace");
+            App.Run("xdotool", "type -- '{\"x\":1}'");
+            for (var i = 0; i < 50 && (string)app.Eval("data.value") != "{\"x\":1}"; i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal("{\"x\":1}", app.Eval("data.value"));
+        }
+
         [Fact]
         public void UnreadableFeedAsksToRetry() {
             app.Updates.Broken = true;
