@@ -53,10 +53,10 @@ namespace Lanravik {
    // Under Mono no browser reads the registry: Chromium and Chrome on Linux read the manifest from
    // NativeMessagingHosts under their config folders, and start a launcher beside it that runs mono.
    if (Environment.OSVersion.Platform == PlatformID.Unix) {
+    var host = Core.Obj(File.ReadAllText(manifest));
     foreach (var browser in new[] { "chromium", "google-chrome" }) {
      var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), browser, "NativeMessagingHosts");
      var launcher = Path.Combine(folder, "com.lanravik.chrome.sh");
-     var host = Core.Obj(File.ReadAllText(manifest));
      host["path"] = launcher;
      Directory.CreateDirectory(folder);
      File.WriteAllText(launcher, "#!/bin/sh\nexec mono \"" + Path.Combine(Core.App, "Lanravik.exe") + "\" \"$@\"\n");
