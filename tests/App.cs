@@ -136,6 +136,16 @@ namespace Lanravik.Tests {
             Assert.True(Process.WaitForExit(20000), "Lanravik did not close");
         }
 
+        /// <summary>The exit code of a Lanravik.exe run. Mono now and then hangs on its way out after Main has returned: such a run is killed and run again.</summary>
+        public static int Exit(ProcessStartInfo start, int ms) {
+            for (var run = 0; ; run++)
+                using (var p = Process.Start(start)) {
+                    if (p.WaitForExit(ms)) return p.ExitCode;
+                    p.Kill();
+                    Assert.Equal(0, run);
+                }
+        }
+
         public static string Run(string file, string args, string dir = null) {
             var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir ?? Path.GetTempPath() });
             var text = p.StandardOutput.ReadToEnd();

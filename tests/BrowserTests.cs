@@ -53,12 +53,7 @@ namespace Lanravik.Tests {
             using (var chromium = Process.Start(new ProcessStartInfo("chromium", "--headless --no-sandbox --user-data-dir=" + profile + " --load-extension=" + extension + " " + url) { UseShellExecute = false })) {
                 try {
                     for (var i = 0; i < 40 && !(bool)app.Op("chrome", new { op = "ping" })["ok"]; i++) Thread.Sleep(300);
-                    // Mono now and then hangs on its way out after Main has returned: such a run is killed and run again.
-                    var code = -1;
-                    for (var run = 0; run < 2 && code == -1; run++)
-                        using (var smoke = Process.Start(new ProcessStartInfo(launcher, "--bridge-smoke") { UseShellExecute = false }))
-                            if (smoke.WaitForExit(20000)) code = smoke.ExitCode; else smoke.Kill();
-                    Assert.Equal(0, code);
+                    Assert.Equal(0, App.Exit(new ProcessStartInfo(launcher, "--bridge-smoke") { UseShellExecute = false }, 20000));
                     Assert.Contains(url, (string)app.Ok("chrome", new { op = "tabs" }));
                     Assert.Contains("扩展读到的页面", (string)app.Ok("chrome", new { op = "read" }));
                 } finally { chromium.Kill(); server.Kill(); App.Run("pkill", "-f \"Lanravik.exe chrome-extension\""); }

@@ -7,13 +7,7 @@ namespace Lanravik.Tests {
     public class SelfTests {
         static int Run(string mode) {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lanravik.exe");
-            // Mono now and then hangs on its way out after Main has returned: such a run is killed and run again.
-            for (var run = 0; ; run++)
-                using (var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + mode) { UseShellExecute = false })) {
-                    if (p.WaitForExit(60000)) return p.ExitCode;
-                    p.Kill();
-                    Assert.Equal(0, run);
-                }
+            return App.Exit(new ProcessStartInfo("mono", "\"" + exe + "\" " + mode) { UseShellExecute = false }, 60000);
         }
 
         [Fact]
