@@ -127,14 +127,13 @@ static class AttachmentDocument
                 if ((expanded -= part.Length) < 0) throw new IOException("文档解压后过大。");
                 using (Stream item = part.Open())
                 {
-                    Stream packagePart = item;
                     XmlReaderSettings settings = new XmlReaderSettings();
                     settings.DtdProcessing = DtdProcessing.Prohibit;
                     settings.XmlResolver = null;
                     // Also caps what the reader will parse at the declared size. Math.Max keeps
                     // the value at least 1, because 0 would mean no limit.
                     settings.MaxCharactersInDocument = Math.Max(1L, part.Length);
-                    using (XmlReader reader = XmlReader.Create(packagePart, settings))
+                    using (XmlReader reader = XmlReader.Create(item, settings))
                     {
                         var doc = System.Xml.Linq.XDocument.Load(reader);
                         // Shared strings are stored in order, so a cell value "3" later resolves

@@ -147,9 +147,7 @@ namespace Lanravik {
    Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lanravik", "Windows");
    App = AppDomain.CurrentDomain.BaseDirectory;
    // Redirects are not followed and cookies are not kept. Each call has up to three minutes.
-   var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
-   http.Timeout = TimeSpan.FromMinutes(3);
-   Http = http;
+   Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromMinutes(3) };
   }
  }
 }
