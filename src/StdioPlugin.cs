@@ -49,7 +49,7 @@ namespace Lanravik {
                     throw new Exception("工具服务器已退出");
                 }
                 try {
-                    await Rpc("initialize", new { protocolVersion = "2025-03-26", capabilities = new Dictionary<string, object>(), clientInfo = new { name = "Lanravik Windows", version = "0.4.93" } }, false);
+                    await Rpc("initialize", new { protocolVersion = "2025-03-26", capabilities = new Dictionary<string, object>(), clientInfo = new { name = "Lanravik Windows", version = UpdateFeed.Current } }, false);
                     await Rpc("notifications/initialized", new Dictionary<string, object>(), true);
                     if (Core.S(d, "op") == "call") return await Rpc("tools/call", new { name = Core.S(d, "name"), arguments = d.ContainsKey("args") ? d["args"] : new Dictionary<string, object>() }, false);
                     return Plugins.NormalizeTools(await Rpc("tools/list", new Dictionary<string, object>(), false));
